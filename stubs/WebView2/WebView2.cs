@@ -78,6 +78,12 @@ namespace Microsoft.Web.WebView2.WinForms
             NavigationCompleted?.Invoke(this, e);
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            _ = _page?.CloseAsync();
+            base.Dispose(disposing);
+        }
+
         public async Task<string> ExecuteScriptAsync(string script)
         {
             var result = await _page!.EvaluateExpressionAsync<System.Text.Json.JsonElement?>(script);
