@@ -22,23 +22,24 @@ public class JobTests(JobTests.StandInServer server) : IClassFixture<JobTests.St
         ServerConfig.SaveBaseUrl(Base);
         var form = Start();
         var view = View(form);
-        WaitFor(() => Devices().Length == before + 1);
-        Assert.Equal(Base + "/Sales", view.Source!.AbsoluteUri);
+        WaitFor(() => view.Source?.AbsoluteUri == Base + "/Sales");
         Assert.Equal("AldaDor — Masaüstü Kasa (127.0.0.1) · F9: Sunucu · F10: Müşteri Ekranı · F11: Tam Ekran", form.Text);
         WaitFor(() => FillsScreen(form));
-        Assert.Contains(" | Windows Masaüstü Kasa | Windows Masaüstü | ", Devices()[before]);
-        WaitFor(() => view.ExecuteScriptAsync("localStorage.getItem('ok_desk_key')").Result != "null");
 
-        // The same key again: the server's count of devices stays as it was.
+        // The key that the server answered is kept, and every registration of this start sends it.
+        var key = "";
+        WaitFor(() => (key = view.ExecuteScriptAsync("localStorage.getItem('ok_desk_key')").Result) != "null");
+        string[] Registered() => Devices().Skip(before).Where(l => l.StartsWith($"device {key.Trim('"')} |")).ToArray();
+        WaitFor(() => Registered().Length == 1);
+        Assert.Contains(" | Windows Masaüstü Kasa | Windows Masaüstü | ", Registered()[0]);
         form.Invoke(() => view.Source = new Uri(Base + "/Sales"));
-        WaitFor(() => Devices().Length == before + 2);
-        Assert.Equal(Devices()[before].Split('|')[0], Devices()[before + 1].Split('|')[0]);
-        Assert.Equal(Devices()[before].Split('|')[4], Devices()[before + 1].Split('|')[4]);
+        WaitFor(() => Registered().Length == 2);
+        Assert.Equal(Registered()[0].Split('|')[4], Registered()[1].Split('|')[4]);
 
         form.Invoke(() => view.Source = new Uri(Base + "/Auth/Login"));
         WaitFor(() => view.Source!.AbsolutePath == "/Auth/Login");
         Thread.Sleep(2000);
-        Assert.Equal(before + 2, Devices().Length);
+        Assert.Equal(2, Registered().Length);
     }
 
     [Fact]
