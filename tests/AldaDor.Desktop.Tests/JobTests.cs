@@ -43,7 +43,7 @@ public class JobTests(JobTests.StandInServer server) : IClassFixture<JobTests.St
     }
 
     [Fact]
-    public void F9SavesTheNormalizedBaseAndLoadsItsSalesPageButBlankChangesNothing()
+    public void F9SavesTheNormalizedBaseAndLoadsItsSalesPageButBlankOrNoUrlChangesNothing()
     {
         var form = Start("http://localhost:5391/Sales");
         Assert.Contains("(localhost)", form.Text);
@@ -54,6 +54,7 @@ public class JobTests(JobTests.StandInServer server) : IClassFixture<JobTests.St
 
         File.Delete(ConfigFile);
         Answer(form, " ");
+        Answer(form, "kasa sunucu");
         Assert.False(File.Exists(ConfigFile));
         Assert.Contains("(127.0.0.1)", form.Text);
     }
@@ -89,6 +90,8 @@ public class JobTests(JobTests.StandInServer server) : IClassFixture<JobTests.St
         ServerConfig.SaveBaseUrl(Base + "/");
         Assert.Equal(Base, ServerConfig.LoadSavedBaseUrl());
         File.WriteAllText(ConfigFile, " \n");
+        Assert.Null(ServerConfig.LoadSavedBaseUrl());
+        File.WriteAllText(ConfigFile, "kasa sunucu");
         Assert.Null(ServerConfig.LoadSavedBaseUrl());
     }
 

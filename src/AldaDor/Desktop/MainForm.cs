@@ -104,6 +104,8 @@ public class MainForm : Form
         if (dlg.ShowDialog(this) != DialogResult.OK || string.IsNullOrWhiteSpace(txt.Text)) return;
 
         var normalized = ServerConfig.NormalizeBaseUrl(txt.Text);
+        // An address that is not a URL is neither saved nor loaded, as with blank input.
+        if (!Uri.TryCreate(normalized + "/Sales", UriKind.Absolute, out _)) return;
         ServerConfig.SaveBaseUrl(normalized);
         // Applied even if saving the file failed.
         _startUrl = normalized + "/Sales";
@@ -123,8 +125,9 @@ public class MainForm : Form
                 return true;
             case Keys.F11:
                 // Maximized is set again after the border change so the window fills the screen in
-                // both states.
+                // both states; Normal first, as setting Maximized on a maximized window does nothing.
                 FormBorderStyle = FormBorderStyle == FormBorderStyle.None ? FormBorderStyle.Sizable : FormBorderStyle.None;
+                WindowState = FormWindowState.Normal;
                 WindowState = FormWindowState.Maximized;
                 return true;
             default:

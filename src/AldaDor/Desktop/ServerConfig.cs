@@ -11,8 +11,8 @@ internal static class ServerConfig
         "server-url.txt");
 
     /// <summary>
-    /// Returns null when the file is missing, blank or unreadable, so the caller falls back to the
-    /// default address.
+    /// Returns null when the file is missing, blank, unreadable or not a URL, so the caller falls
+    /// back to the default address.
     /// </summary>
     public static string? LoadSavedBaseUrl()
     {
@@ -20,7 +20,9 @@ internal static class ServerConfig
         {
             if (!File.Exists(ConfigFile)) return null;
             var s = File.ReadAllText(ConfigFile).Trim();
-            return string.IsNullOrWhiteSpace(s) ? null : NormalizeBaseUrl(s);
+            return string.IsNullOrWhiteSpace(s) || !Uri.TryCreate(NormalizeBaseUrl(s), UriKind.Absolute, out _)
+                ? null
+                : NormalizeBaseUrl(s);
         }
         catch { return null; }
     }
