@@ -71,8 +71,8 @@ public class MainForm : Form
         }
 
         var parsed = new Uri(_startUrl);
-        var display = parsed.Scheme + "://" + parsed.Authority + "/CustomerDisplay";
-        _customerDisplayForm = new CustomerDisplayForm(display);
+        var displayUrl = parsed.Scheme + "://" + parsed.Authority + "/CustomerDisplay";
+        _customerDisplayForm = new CustomerDisplayForm(displayUrl);
         _customerDisplayForm.Show();
     }
 
@@ -80,7 +80,7 @@ public class MainForm : Form
     {
         // Prefills only the scheme and authority, so saving it unchanged stores the bare base
         // without /Sales.
-        var host = Uri.TryCreate(_startUrl, UriKind.Absolute, out var u) ? u.Scheme + "://" + u.Authority : Program.DefaultProdBaseUrl;
+        var currentBase = Uri.TryCreate(_startUrl, UriKind.Absolute, out var u) ? u.Scheme + "://" + u.Authority : Program.DefaultProdBaseUrl;
         using var dlg = new Form
         {
             Text = "AldaDor Sunucu Adresi",
@@ -92,7 +92,7 @@ public class MainForm : Form
             MinimizeBox = false
         };
         var lbl = new Label { Left = 16, Top = 16, Width = 390, Text = "Bağlanılacak sunucu URL (Canlı: https://kasa-sunucu.example):" };
-        var txt = new TextBox { Left = 16, Top = 42, Width = 390, Text = host };
+        var txt = new TextBox { Left = 16, Top = 42, Width = 390, Text = currentBase };
         var ok = new Button { Text = "Kaydet ve Bağlan", Left = 276, Width = 130, Top = 82, DialogResult = DialogResult.OK };
         var def = new Button { Text = "Canlıya Dön", Left = 148, Width = 120, Top = 82 };
         def.Click += (_, _) => txt.Text = Program.DefaultProdBaseUrl;

@@ -10,13 +10,13 @@ internal static class Program
     {
         ApplicationConfiguration.Initialize();
 
-        var savedStart = ServerConfig.LoadSavedBaseUrl();
+        var savedBase = ServerConfig.LoadSavedBaseUrl();
         var arg = args.Length > 0 ? args[0] : null;
         // A command-line argument is used as the full start URL as given; otherwise /Sales is
         // appended to the saved or default base.
         var startUrl = !string.IsNullOrWhiteSpace(arg)
             ? arg.Trim()
-            : (savedStart ?? DefaultProdBaseUrl).TrimEnd('/') + "/Sales";
+            : (savedBase ?? DefaultProdBaseUrl).TrimEnd('/') + "/Sales";
 
         Application.Run(new MainForm(startUrl));
     }
