@@ -20,9 +20,8 @@ internal static class ServerConfig
         {
             if (!File.Exists(ConfigFile)) return null;
             var s = File.ReadAllText(ConfigFile).Trim();
-            return string.IsNullOrWhiteSpace(s) || !Uri.TryCreate(NormalizeBaseUrl(s), UriKind.Absolute, out _)
-                ? null
-                : NormalizeBaseUrl(s);
+            var normalized = NormalizeBaseUrl(s);
+            return string.IsNullOrWhiteSpace(s) || !Uri.TryCreate(normalized, UriKind.Absolute, out _) ? null : normalized;
         }
         catch { return null; }
     }
